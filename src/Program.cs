@@ -1,0 +1,18 @@
+namespace StorageHero
+{
+    static class Program
+    {
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        static void Main(string[] args)
+        {
+            // The using block disposes the game after Run returns, releasing its resources.
+            using (StorageHero game = new StorageHero())
+            {
+                // Run blocks until the game exits.
+                game.Run();
+            }
+        }
+    }
+}
