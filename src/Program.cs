@@ -10,6 +10,7 @@ namespace StorageHero
             // The using block disposes the game after Run returns, releasing its resources.
             using (StorageHero game = new StorageHero())
             {
+                game.Components.Add(new VirtualController(game));
                 // Run blocks until the game exits.
                 game.Run();
             }
