@@ -1792,12 +1792,12 @@ namespace StorageHero
                                                             AvailableNetworkSessionCollection availableSessions =
                                                                 NetworkSession.EndFind(async_result);
                                                             async_result = null;
+                                                            ansList.Clear();
 
                                                             if (availableSessions.Count != 0)
                                                             {
                                                                 Trace.WriteLine(String.Format("Found {0} potential network sessions.", availableSessions.Count));
                                                               
-                                                                ansList.Clear();
                                                                 foreach (AvailableNetworkSession s in availableSessions)
                                                                 {
                                                                     if (s.OpenPublicGamerSlots >= 1 && !previousSessionHostsList.Contains(s.HostGamertag))
