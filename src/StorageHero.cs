@@ -2181,6 +2181,7 @@ namespace StorageHero
             stateApp = AppState.mainState;
             stateStorage = StorageState.defaultState;
             storageMode = StorageRequestMode.nothing;
+            exitMode = ExitMode.normal;
         }
 
         private void updateNoPower()
