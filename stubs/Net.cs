@@ -231,7 +231,7 @@ namespace Microsoft.Xna.Framework.Net
             lock (Sync)
             {
                 AvailableNetworkSession link = open.Find(s => s.Members.Any(m => m.Local.Gamertag == inviter));
-                foreach (string gamertag in link == null ? Enumerable.Empty<string>() : invited)
+                foreach (string gamertag in invited)
                 {
                     invitations[gamertag] = link;
                 }

@@ -55,6 +55,7 @@ namespace StorageHero.Tests
         public void T01_WithoutAProfile_SignInPopupsBackOffersExitWhereBuyingNeedsPurchasePower()
         {
             Assert.Equal("startState", game.State);
+            Assert.Equal(new Rectangle(0, 0, 1280, 720), game.Field("viewRect"));
             game.Press(Buttons.Start);
             Assert.True(game.Until(() => game.Shows("popupTextureSignIn")));
             game.Press(Buttons.A);
