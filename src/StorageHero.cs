@@ -1253,6 +1253,7 @@ namespace StorageHero
                             {
                                 popupEnd();
                                 stateApp = AppState.mainState;
+                                stateTest = TestState.defaultState;
                                 buyGame();
                             }
                         }

@@ -13,20 +13,23 @@ using Xunit;
 
 namespace StorageHero.Tests
 {
-    /// <summary>The jobs of shared/JOBS.md, played in one running game in the order of the names.</summary>
+    /// <summary>The jobs that the game offers, played in one running game in the order of the names.</summary>
     [TestCaseOrderer("StorageHero.Tests.ByName", "StorageHero.Tests")]
     public class JobTests : IClassFixture<GameFixture>
     {
         private readonly GameFixture game;
+        private readonly int printedBefore;
 
         public JobTests(GameFixture game)
         {
             this.game = game;
+            printedBefore = game.Output.ToString().Length;
         }
 
         private Dictionary<string, Highscore> Table => (Dictionary<string, Highscore>)game.Field("dictionaryHighscores");
 
-        private bool Printed(string text) => game.Until(() => game.Output.ToString().Contains(text), 60);
+        /// <summary>Whether the game prints the text during this test.</summary>
+        private bool Printed(string text) => game.Until(() => game.Output.ToString().IndexOf(text, printedBefore, StringComparison.Ordinal) >= 0, 60);
 
         /// <summary>From the main menu: the instructions, A, and the results.</summary>
         private int RunStorageTest()
@@ -149,8 +152,11 @@ namespace StorageHero.Tests
             Assert.True(game.Until(() => File.Exists(game.SavePath) && game.ReadSave().savedLocalHighscore == score));
             Assert.Equal(new Dictionary<string, int> { ["Tester"] = score, ["Ann"] = 700 }, game.SavedTable());
 
-            game.Press(Buttons.A);
+            game.Press(Buttons.X);
+            Assert.True(Printed("Marketplace: Tester did not pay"));
             Assert.True(game.Until(() => game.State == "mainState"));
+            game.Press(Buttons.A);
+            Assert.True(game.Until(() => game.Shows("popupTextureTestInstructions")));
         }
 
         [Fact]
