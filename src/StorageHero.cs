@@ -3120,7 +3120,7 @@ namespace StorageHero
             {
                 using (StorageContainer container = device.OpenContainer("sh_data"))
                 {
-                    string filename = Path.Combine(testingContainer.Path, "data.sav");
+                    string filename = Path.Combine(container.Path, "data.sav");
 
                     using (FileStream stream = File.Open(filename, FileMode.OpenOrCreate))
                     {

@@ -31,12 +31,14 @@ namespace Microsoft.Xna.Framework.Storage
     {
         internal StorageContainer(string path)
         {
-            Path = path;
+            this.path = path;
             Directory.CreateDirectory(path);
         }
 
-        /// <summary>The container's folder; it stays readable after Dispose.</summary>
-        public string Path { get; }
+        private readonly string path;
+
+        /// <summary>The container's folder, read while the container is open.</summary>
+        public string Path => IsDisposed ? throw new ObjectDisposedException(nameof(StorageContainer)) : path;
 
         public bool IsDisposed { get; private set; }
 
