@@ -26,12 +26,12 @@ namespace StorageHero
         Texture2D       animDataGlowTexture;
         Texture2D[]     animDataTextures    = new Texture2D[77];
         Texture2D[]     animDataGlowTextures = new Texture2D[77];
-        Color           ColorInProgress = new Color((float)255/(float)255, (float)255/(float)255, (float)255/(float)255, (float)255/(float)255);
+        Color           ColorInProgress = Color.White;
 
         float animIndexSpeed = 1.0f;
 
         float           animAlphaFloat;
-        Color           ColorAlpha = new Color((float)255 / (float)255, (float)255 / (float)255, (float)255 / (float)255, (float)255 / (float)255);
+        Color           ColorAlpha = Color.White;
 
         string          scoreCurrentString;
         string          scoreHighString;
@@ -47,14 +47,14 @@ namespace StorageHero
         Texture2D       mainmenuPressStart;
         Texture2D       mainmenuLogo;
         Texture2D       mainmenuBragControl;
-        Vector2         highscoreVector = new Vector2((float)337.0f, (float)127.0f);
-        Color           highscoreColor = new Color((0.2509804F), (0.6627451f), (0.8784314f));
+        Vector2         highscoreVector = new Vector2(337.0f, 127.0f);
+        Color           highscoreColor = new Color(0.2509804f, 0.6627451f, 0.8784314f);
 
         PopupMode       popupMode;
         Rectangle       popupRect;
         Rectangle       popupReferenceRect;
         float           popupAlphaFloat;
-        Color           ColorPopup = new Color((float)255 / (float)255, (float)255 / (float)255, (float)255 / (float)255, (float)255 / (float)255);
+        Color           ColorPopup = Color.White;
         Texture2D       popupTexture;
         Texture2D       popupTextureDevice;
         Texture2D       popupTextureTestInstructions;
@@ -210,8 +210,8 @@ namespace StorageHero
         List<string> listTestingEffectStringsToDraw = new List<string>();
         List<Vector2> listTestingEffectVectors = new List<Vector2>();
 
-        Color ColorTestingEffect = new Color((float)255 / (float)255, (float)255 / (float)255, (float)255 / (float)255, ((float)0.35f));
-        Color ColorTestingEffectProgress = new Color((float)255 / (float)255, (float)255 / (float)255, (float)255 / (float)255, ((float)0.35f));
+        Color ColorTestingEffect = new Color(1f, 1f, 1f, 0.35f);
+        Color ColorTestingEffectProgress = new Color(1f, 1f, 1f, 0.35f);
 
         int testingEffectIndex = 0;
         int testingEffectThreshold = 30;
@@ -662,7 +662,7 @@ namespace StorageHero
                 popupRect = popupReferenceRect;
                 popupRect.Y = popupRect.Y + 105;
                 popupAlphaFloat = 0.0f;
-                ColorPopup = new Color((float)255 / (float)255, (float)255 / (float)255, (float)255 / (float)255, popupAlphaFloat);
+                ColorPopup = new Color(1f, 1f, 1f, popupAlphaFloat);
                 popupMode = PopupMode.popUp;
             }
             else if (popupMode == PopupMode.popUp)
@@ -670,7 +670,7 @@ namespace StorageHero
                 if (popupRect.Y > popupReferenceRect.Y)
                 {
                     popupRect.Y = popupRect.Y - 15;
-                    popupAlphaFloat = popupAlphaFloat + (float)0.15;
+                    popupAlphaFloat = popupAlphaFloat + 0.15f;
                     if (popupAlphaFloat > 1)
                     {
                         popupAlphaFloat = 1.0f;
@@ -686,7 +686,7 @@ namespace StorageHero
                 if (popupRect.Y < popupReferenceRect.Y + 105)
                 {
                     popupRect.Y = popupRect.Y + 15;
-                    popupAlphaFloat = popupAlphaFloat - (float)0.15;
+                    popupAlphaFloat = popupAlphaFloat - 0.15f;
                     if (popupAlphaFloat < 0)
                     {
                         popupAlphaFloat = 0.0f;
@@ -739,7 +739,7 @@ namespace StorageHero
 
             animDataTexture = animDataTextures[(int)animIndexFloat];
             animDataGlowTexture = animDataGlowTextures[(int)animIndexFloat];
-            animIndexFloat = animIndexFloat + (float)(animIndexSpeed);
+            animIndexFloat = animIndexFloat + animIndexSpeed;
 
             if (animIndexFloat > animDataTextures.Count() - 1)
             {
@@ -1395,7 +1395,7 @@ namespace StorageHero
             }
 
 
-            highscoreVector = new Vector2((float)(337 - (int)(fontHighscore.MeasureString(scoreHighString).X)), (float)(137 - (int)(fontHighscore.MeasureString(scoreHighString).Y)));
+            highscoreVector = new Vector2(337 - (int)fontHighscore.MeasureString(scoreHighString).X, 137 - (int)fontHighscore.MeasureString(scoreHighString).Y);
         }
 
         public void handleTestResults(int results)
@@ -2443,7 +2443,7 @@ namespace StorageHero
         {
             if (popupMode == PopupMode.popUp || popupMode == PopupMode.popDown || popupMode == PopupMode.waitInput)
             {
-                ColorPopup = new Color((float)255 / (float)255, (float)255 / (float)255, (float)255 / (float)255, popupAlphaFloat);
+                ColorPopup = new Color(1f, 1f, 1f, popupAlphaFloat);
                 spriteBatch.Draw(popupTexture, popupRect, ColorPopup);
             }
         }
@@ -2481,7 +2481,7 @@ namespace StorageHero
                         }
                     }
 
-                    ColorTestingEffectProgress = new Color((float)255 / (float)255, (float)255 / (float)255, (float)255 / (float)255, testingProgressFloat);
+                    ColorTestingEffectProgress = new Color(1f, 1f, 1f, testingProgressFloat);
                     spriteBatch.Draw(testingInProgressTexture, viewRect, ColorTestingEffectProgress);
 
                     break;
@@ -2489,7 +2489,7 @@ namespace StorageHero
                 case TestState.fResults:
                     if (Guide.IsTrialMode == true)
                     {
-                        vectorTestResult = new Vector2((float)392 - fontResultsTrial.MeasureString(scoreCurrentString).X / (float)2, (float)336);
+                        vectorTestResult = new Vector2(392 - fontResultsTrial.MeasureString(scoreCurrentString).X / 2, 336);
 
                         if (popupMode == PopupMode.waitInput)
                         {
@@ -2499,7 +2499,7 @@ namespace StorageHero
 
                     if (Guide.IsTrialMode == false)
                     {
-                        vectorTestResult = new Vector2((float)392 - fontResults.MeasureString(scoreCurrentString).X / (float)2, (float)336);
+                        vectorTestResult = new Vector2(392 - fontResults.MeasureString(scoreCurrentString).X / 2, 336);
 
                         if (popupMode == PopupMode.waitInput)
                         {
@@ -2595,7 +2595,7 @@ namespace StorageHero
             if (animAlphaFloat > 0.05f)
             {
 
-                ColorAlpha = new Color((float)255 / (float)255, (float)255 / (float)255, (float)255 / (float)255, animAlphaFloat);
+                ColorAlpha = new Color(1f, 1f, 1f, animAlphaFloat);
                 spriteBatch.Draw(animDataGlowTexture, dataRect, ColorAlpha);
             }
         }
@@ -2768,7 +2768,7 @@ namespace StorageHero
             }
 
             spriteBatch.Draw(mainmenuLogo, viewRect, Color.White);
-            ColorPressStart = new Color((float)255 / (float)255, (float)255 / (float)255, (float)255 / (float)255, pressStartAlpha);
+            ColorPressStart = new Color(1f, 1f, 1f, pressStartAlpha);
             spriteBatch.Draw(mainmenuPressStart, viewRect, ColorPressStart);
 
         }
@@ -3399,7 +3399,7 @@ namespace StorageHero
                         spacerFirst = "  ";
                     }
 
-                    vectorDrawScoresList = new Vector2(180, (float)(215 + 25 * (i - listHighscoresDrawIndex)));
+                    vectorDrawScoresList = new Vector2(180, 215 + 25 * (i - listHighscoresDrawIndex));
 
                     stringDrawScoresList = listHighscores[i].getOwner();
                     intDrawScoresList = listHighscores[i].getScore();
@@ -3432,7 +3432,7 @@ namespace StorageHero
                     break;
                 }
 
-                vectorDrawScoresListTrial = new Vector2(220, (float)(215 + 25 * (i - listHighscoresDrawIndex)));
+                vectorDrawScoresListTrial = new Vector2(220, 215 + 25 * (i - listHighscoresDrawIndex));
 
                 stringDrawScoresListTrial = friendsCollection[i].Gamertag;
                 s_iDrawScoresListTrial = stringDrawScoresListTrial + "   ????ms";
@@ -3442,7 +3442,7 @@ namespace StorageHero
 
             for (int i = 0; i < friendsCapItOff; i++)
             {
-                vectorDrawScoresListTrial = new Vector2(220, (float)(215 + (friendsCollection.Count * 25) + 25 * i));
+                vectorDrawScoresListTrial = new Vector2(220, 215 + (friendsCollection.Count * 25) + 25 * i);
 
                 switch (i)
                 {
