@@ -369,10 +369,10 @@ namespace StorageHero
 
             for (int i = 0; i < animDataTextures.Count(); i++)
             {           
-                string datin =          "animData/anim_data_" + (174 + i);
-                animDataTextures[i] = Content.Load<Texture2D>(datin);
-                string datinGlow = "animDataGlow/anim_data_glow_low_" + (174 + i);
-                animDataGlowTextures[i] = Content.Load<Texture2D>(datinGlow);
+                string animDataAssetName = "animData/anim_data_" + (174 + i);
+                animDataTextures[i] = Content.Load<Texture2D>(animDataAssetName);
+                string animDataGlowAssetName = "animDataGlow/anim_data_glow_low_" + (174 + i);
+                animDataGlowTextures[i] = Content.Load<Texture2D>(animDataGlowAssetName);
             }
 
             animDataTexture = animDataTextures[0];
@@ -2683,16 +2683,16 @@ namespace StorageHero
                     spaceS = spaceS + " ";
                 }
 
-                string tempHold = "Network Traffic :: [Sending " + spaceS + debugNetworkTrafficS + " | Receiving " + spaceR + debugNetworkTrafficR + "]";
+                string netstringTraffic = "Network Traffic :: [Sending " + spaceS + debugNetworkTrafficS + " | Receiving " + spaceR + debugNetworkTrafficR + "]";
 
-                string tired = "NetworkingStringTest: [" + NetworkingStringTest + "]";
+                string netstringTest = "NetworkingStringTest: [" + NetworkingStringTest + "]";
 
 
                 spriteBatch.DrawString(fontScores, stateAppString, vectorA, Color.White);
                 spriteBatch.DrawString(fontScores, netstringScore, vectorB, Color.White);
                 spriteBatch.DrawString(fontScores, netstringState, vectorC, Color.Black);
-                spriteBatch.DrawString(fontScores, tired, vectorD, Color.Black);
-                spriteBatch.DrawString(fontScores, tempHold, vectorDebug, Color.Black);
+                spriteBatch.DrawString(fontScores, netstringTest, vectorD, Color.Black);
+                spriteBatch.DrawString(fontScores, netstringTraffic, vectorDebug, Color.Black);
             }
         }
 
@@ -3025,8 +3025,8 @@ namespace StorageHero
                         tempString = data.savedListStrings[i];
                         tempInt = data.savedListInts[i];
 
-                        Highscore te = new Highscore(tempString, tempInt);
-                        refDictionary.Add(tempString, te);
+                        Highscore loadedHighscore = new Highscore(tempString, tempInt);
+                        refDictionary.Add(tempString, loadedHighscore);
                     }
                 }
                 else
@@ -3239,11 +3239,11 @@ namespace StorageHero
             }
             else
             {
-                Highscore xhs;
-                if (dictionaryHighscores.TryGetValue(name, out xhs))
+                Highscore existingHighscore;
+                if (dictionaryHighscores.TryGetValue(name, out existingHighscore))
                 {
-                    int xhsscore = xhs.getScore();
-                    if (score < xhsscore)
+                    int existingScore = existingHighscore.getScore();
+                    if (score < existingScore)
                     {
                         dictionaryHighscores[name].setScore(score);
                     }
