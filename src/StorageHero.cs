@@ -700,7 +700,7 @@ namespace StorageHero
         }
 
         /// <summary>
-        /// Upadte the data animation
+        /// Update the data animation
         /// </summary>
         private void updateDataAnim()
         {
@@ -730,9 +730,9 @@ namespace StorageHero
             }
 
             soundDataAnimPitchFloat = animIndexSpeed / 5f;
-            if (soundDataAnimPitchFloat > 02f)
+            if (soundDataAnimPitchFloat > 2f)
             {
-                soundDataAnimPitchFloat = 02f;
+                soundDataAnimPitchFloat = 2f;
             }
 
             soundDataTestLoopInstance.Pitch = -1f + soundDataAnimPitchFloat;
@@ -743,7 +743,7 @@ namespace StorageHero
 
             if (animIndexFloat > animDataTextures.Count() - 1)
             {
-                animIndexFloat = 0.0f + animIndexFloat - animDataTextures.Count();
+                animIndexFloat = animIndexFloat - animDataTextures.Count();
             }
         }
 
@@ -2134,8 +2134,6 @@ namespace StorageHero
             for (PlayerIndex ix = PlayerIndex.One; ix <= PlayerIndex.Four; ix++)
             {
 
-                GamePadState state = GamePad.GetState(ix);
-
                 if (GamePad.GetState(ix).Buttons.Start == ButtonState.Pressed)
                 {
                     controllingPlayer = ix;
@@ -2464,7 +2462,7 @@ namespace StorageHero
                     if (stateTestingInProgressFader == FadeMode.fadeIn)
                     {
                         testingProgressFloat = testingProgressFloat + 0.02f;
-                        if (testingProgressFloat > 02)
+                        if (testingProgressFloat > 2)
                         {
                             testingProgressFloat = 1.0f;
                             stateTestingInProgressFader = FadeMode.fadeOut;
@@ -2750,7 +2748,7 @@ namespace StorageHero
             if (startState == PressStartState.fadeInState)
             {
                 pressStartAlpha = pressStartAlpha + 0.02f;
-                if (pressStartAlpha > 02)
+                if (pressStartAlpha > 2)
                 {
                     pressStartAlpha = 1.0f;
                     startState = PressStartState.fadeOutState;
