@@ -113,11 +113,22 @@ namespace StorageHero.Tests
             }
         }
 
+        /// <summary>Reads the saved game; while the game deletes and rewrites it, reads again a frame later.</summary>
         public StorageHero.SaveGameData ReadSave()
         {
-            using (var stream = File.OpenRead(SavePath))
+            for (int tries = 1; ; tries++)
             {
-                return (StorageHero.SaveGameData)new XmlSerializer(typeof(StorageHero.SaveGameData)).Deserialize(stream);
+                try
+                {
+                    using (var stream = File.OpenRead(SavePath))
+                    {
+                        return (StorageHero.SaveGameData)new XmlSerializer(typeof(StorageHero.SaveGameData)).Deserialize(stream);
+                    }
+                }
+                catch (Exception e) when ((e is IOException || e is InvalidOperationException) && tries < 10)
+                {
+                    Frames(1);
+                }
             }
         }
 
